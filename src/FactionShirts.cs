@@ -22,7 +22,7 @@ namespace ValheimHouseholds
         /// Each name feeds item ids ("ArmorFactionRed"), resource names (lowercased) and display
         /// text, so renaming one means renaming its embedded textures too.
         /// </summary>
-        private static readonly string[] Factions = { "Red", "Green", "Blue" };
+        internal static readonly string[] Factions = { "Red", "Green", "Blue" };
 
         public static void Register()
         {
