@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using BepInEx;
 using BepInEx.Logging;
 using UnityEngine;
@@ -35,8 +37,47 @@ namespace ValheimHouseholds.Tests
             foreach (string file in new[] { "ValheimHouseholds.json", "HouseholdChestDeposits.json", "FreezeState.json" })
                 File.Delete(Path.Combine(ConfigDir, file));
             HouseholdData.Load();
+            ValheimHouseholds.Utils.GroundsMap.Apply(null);
             ZNet.StartSession(type, player);
             EngineHost.RunFrames(2);
+        }
+
+        /// <summary>
+        /// Runs frames until the condition holds or the time-out passes; the retry action runs at
+        /// once and again every second (a file edit the watcher's debounce may have dropped).
+        /// </summary>
+        public static bool WaitUntil(Func<bool> condition, Action retry = null, int timeoutMs = 8000)
+        {
+            var clock = Stopwatch.StartNew();
+            long nextRetry = 0;
+            while (clock.ElapsedMilliseconds < timeoutMs)
+            {
+                if (retry != null && clock.ElapsedMilliseconds >= nextRetry) { retry(); nextRetry += 1000; }
+                EngineHost.RunFrame();
+                if (condition()) return true;
+                Thread.Sleep(50);
+            }
+            return condition();
+        }
+
+        public static ZPackage Package(params object[] values)
+        {
+            var pkg = new ZPackage();
+            foreach (object v in values)
+            {
+                if (v is int i) pkg.Write(i);
+                else if (v is bool b) pkg.Write(b);
+                else if (v is float f) pkg.Write(f);
+                else pkg.Write((string)v);
+            }
+            return pkg;
+        }
+
+        /// <summary>A reply package: a count, then that many lines.</summary>
+        public static List<string> ReplyLines(object[] args)
+        {
+            var pkg = new ZPackage(((ZPackage)args[0]).GetArray());
+            return Enumerable.Range(0, pkg.ReadInt()).Select(_ => pkg.ReadString()).ToList();
         }
 
         /// <summary>Types the line into the in-game console and returns the lines it printed.</summary>

@@ -182,6 +182,7 @@ namespace UnityEngine
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
+        public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>(false);
     }

@@ -28,8 +28,7 @@ public class ZNetPeer
     public ISocket m_socket;
     public bool m_server;
 
-    /// <summary>Host: the routed calls sent to this peer, oldest first, as (method, arguments).</summary>
-    public readonly List<(string method, object[] args)> m_received = new List<(string, object[])>();
+    private readonly List<(string method, object[] args)> m_received = new List<(string, object[])>();
 
     public ZNetPeer(long uid, string playerName, string hostName)
     {
@@ -38,8 +37,19 @@ public class ZNetPeer
         m_socket = new ZPeerSocket(hostName);
     }
 
+    internal void Receive(string method, object[] args)
+    {
+        lock (m_received) m_received.Add((method, args));
+    }
+
+    /// <summary>Host: the routed calls sent to this peer, oldest first, as (method, arguments).</summary>
+    public List<(string method, object[] args)> ReceivedCalls()
+    {
+        lock (m_received) return m_received.ToList();
+    }
+
     /// <summary>Host: the arguments of each call of that method this peer was sent.</summary>
-    public List<object[]> Received(string method) => m_received.Where(r => r.method == method).Select(r => r.args).ToList();
+    public List<object[]> Received(string method) => ReceivedCalls().Where(r => r.method == method).Select(r => r.args).ToList();
 }
 
 public class ZNet : MonoBehaviour
@@ -179,7 +189,7 @@ public class ZRoutedRpc
         if (targetPeerID == m_id || targetPeerID == Everybody) Deliver(m_id, methodName, parameters);
         foreach (var peer in m_peers.ToList())
             if (targetPeerID == Everybody || peer.m_uid == targetPeerID)
-                peer.m_received.Add((methodName, Copy(parameters)));
+                peer.Receive(methodName, Copy(parameters));
     }
 
     /// <summary>Host: a call from the sender reaches this side's handler; false when none is registered.</summary>
