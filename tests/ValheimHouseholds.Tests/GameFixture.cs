@@ -34,6 +34,9 @@ namespace ValheimHouseholds.Tests
         /// <summary>A fresh session of the given kind with clean data files.</summary>
         public void NewSession(ZNet.SessionType type = ZNet.SessionType.ListenServer, string player = "Host")
         {
+            if (ValheimHouseholds.Utils.FreezeManager.IsFrozen) ValheimHouseholds.Utils.FreezeManager.SetFrozen(false);
+            ConfigValues.LocalIsFrozen = ConfigValues.WorldIsFrozen = false;
+            ConfigValues.LocalDamageImmunityUntilTime = 0f;
             foreach (string file in new[] { "ValheimHouseholds.json", "HouseholdChestDeposits.json", "FreezeState.json" })
                 File.Delete(Path.Combine(ConfigDir, file));
             HouseholdData.Load();
