@@ -21,14 +21,22 @@ namespace ValheimHouseholds.Tests
     {
         public BaseUnityPlugin Plugin { get; }
         public string ConfigDir { get; }
-        public List<string> LogLines { get; } = new List<string>();
+        private readonly List<string> _log = new List<string>();
 
         public GameFixture()
         {
             string root = Path.Combine(Path.GetTempPath(), "vh-tests-" + Guid.NewGuid().ToString("N"));
-            ManualLogSource.LineWritten += line => { lock (LogLines) LogLines.Add(line); };
+            ManualLogSource.LineWritten += line => { lock (_log) _log.Add(line); };
+            // The ward plug-in is installed, so it is loaded before the plug-in starts.
+            System.Reflection.Assembly.Load("WardIsLove");
             Plugin = GameLoader.Start(typeof(ValheimHouseholds.Plugin), Path.Combine(root, "BepInEx"));
             ConfigDir = Paths.ConfigPath;
+        }
+
+        /// <summary>The plug-in's log lines so far.</summary>
+        public List<string> LogLines
+        {
+            get { lock (_log) return _log.ToList(); }
         }
 
         /// <summary>A fresh session of the given kind with clean data files.</summary>
@@ -41,6 +49,7 @@ namespace ValheimHouseholds.Tests
                 File.Delete(Path.Combine(ConfigDir, file));
             HouseholdData.Load();
             ValheimHouseholds.Utils.GroundsMap.Apply(null);
+            InventoryGui.instance.Hide();
             ZNet.StartSession(type, player);
             EngineHost.RunFrames(2);
         }

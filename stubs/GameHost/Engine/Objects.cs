@@ -93,6 +93,9 @@ namespace UnityEngine
             if (value) Lifecycle.AwakeHierarchy(this);
         }
 
+        /// <summary>The first active object of that name.</summary>
+        public static GameObject Find(string name) => s_live.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
+
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type componentType)
