@@ -201,7 +201,7 @@ namespace ValheimHouseholds.Chest
 
         private static void HandleCompletion(int factionId)
         {
-            if (ChestState.HasCompletedDeposits(factionId)) return;
+            if (ConfigValues.ChestFreezeOnlyOnce.Value && ChestState.HasCompletedDeposits(factionId)) return;
             ChestState.MarkCompletion(factionId);
 
             string factionName = ConfigValues.GetFactionName(factionId);

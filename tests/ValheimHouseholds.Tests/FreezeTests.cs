@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using UnityEngine;
 using ValheimHouseholds.Utils;
 using Xunit;
@@ -61,7 +59,7 @@ namespace ValheimHouseholds.Tests
             try
             {
                 Assert.True(WaitUntil(() => LastFreeze(admin).Item1,
-                    () => File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("FreezeAdmins = false", "FreezeAdmins = true"))));
+                    () => EditFile(cfg, File.ReadAllText(cfg).Replace("FreezeAdmins = false", "FreezeAdmins = true"))));
             }
             finally { ConfigValues.FreezeAdmins.Value = false; }
         }
@@ -152,43 +150,15 @@ namespace ValheimHouseholds.Tests
         [Fact]
         public void FreezingAndUnfreezingPostOnceEachToTheWebhook()
         {
-            int port;
-            using (var probe = new TcpListener(IPAddress.Loopback, 0)) { probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop(); }
-            using var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            listener.Start();
-            var bodies = new List<string>();
-            string NextBody()
-            {
-                var context = listener.GetContextAsync();
-                Assert.True(context.Wait(8000), "no webhook post arrived");
-                using var reader = new StreamReader(context.Result.Request.InputStream);
-                string body = reader.ReadToEnd();
-                Assert.Equal("POST", context.Result.Request.HttpMethod);
-                context.Result.Response.StatusCode = 204;
-                context.Result.Response.Close();
-                return body;
-            }
-
             _game.NewSession(ZNet.SessionType.Dedicated);
             _game.Run("vh_freeze unposted");
             _game.Run("vh_unfreeze");
-            ConfigValues.DiscordWebhookUrl.Value = $"http://127.0.0.1:{port}/hook";
-            ConfigValues.DiscordServerLabel.Value = "S01";
-            try
-            {
-                _game.Run("vh_freeze @everyone `raid`");
-                bodies.Add(NextBody());
-                _game.Run("vh_unfreeze");
-                bodies.Add(NextBody());
-            }
-            finally
-            {
-                ConfigValues.DiscordWebhookUrl.Value = "";
-                ConfigValues.DiscordServerLabel.Value = "";
-            }
-            Assert.Equal("{\"content\":\"**[ValheimHouseholds] World FROZEN** `S01`\\nReason: @\u200Beveryone raid\"}", bodies[0]);
-            Assert.Equal("{\"content\":\"**[ValheimHouseholds] World unfrozen** `S01`\"}", bodies[1]);
+            using var webhook = new Webhook();
+            using var label = Set(ConfigValues.DiscordServerLabel, "S01");
+            _game.Run("vh_freeze @everyone `raid`");
+            Assert.Equal("{\"content\":\"**[ValheimHouseholds] World FROZEN** `S01`\\nReason: @\u200Beveryone raid\"}", webhook.NextBody());
+            _game.Run("vh_unfreeze");
+            Assert.Equal("{\"content\":\"**[ValheimHouseholds] World unfrozen** `S01`\"}", webhook.NextBody());
         }
     }
 }

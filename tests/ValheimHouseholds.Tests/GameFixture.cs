@@ -48,6 +48,7 @@ namespace ValheimHouseholds.Tests
             foreach (string file in new[] { "ValheimHouseholds.json", "HouseholdChestDeposits.json", "FreezeState.json" })
                 File.Delete(Path.Combine(ConfigDir, file));
             HouseholdData.Load();
+            ValheimHouseholds.Chest.ChestState.Reset(0);
             ValheimHouseholds.Utils.GroundsMap.Apply(null);
             InventoryGui.instance.Hide();
             ZNet.StartSession(type, player);
@@ -70,6 +71,32 @@ namespace ValheimHouseholds.Tests
                 Thread.Sleep(50);
             }
             return condition();
+        }
+
+        /// <summary>Sets the setting until the result is disposed, then restores its value.</summary>
+        public static IDisposable Set<T>(BepInEx.Configuration.ConfigEntry<T> entry, T value)
+        {
+            T previous = entry.Value;
+            entry.Value = value;
+            return new Restore(() => entry.Value = previous);
+        }
+
+        private sealed class Restore : IDisposable
+        {
+            private readonly Action _undo;
+            public Restore(Action undo) { _undo = undo; }
+            public void Dispose() => _undo();
+        }
+
+        /// <summary>
+        /// Saves a hand edit in place, in one write: the text is padded with spaces to the file's
+        /// length, so the file is never seen empty or cut short.
+        /// </summary>
+        public static void EditFile(string path, string text)
+        {
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text.PadRight((int)new FileInfo(path).Length));
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Write);
+            stream.Write(bytes, 0, bytes.Length);
         }
 
         public static ZPackage Package(params object[] values)

@@ -185,7 +185,7 @@ namespace ValheimHouseholds.Tests
             try
             {
                 Assert.True(WaitUntil(() => Bypass(admin),
-                    () => File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("AdminBypassEnabled = false", "AdminBypassEnabled = true"))));
+                    () => EditFile(cfg, File.ReadAllText(cfg).Replace("AdminBypassEnabled = false", "AdminBypassEnabled = true"))));
                 Assert.False(Bypass(guest));
             }
             finally { ConfigValues.AdminBypassEnabled.Value = false; }
@@ -224,7 +224,7 @@ namespace ValheimHouseholds.Tests
             string path = Path.Combine(_game.ConfigDir, "ValheimHouseholds.json");
             string json = "{\n  \"pvpState\": 0,\n  \"playerAssignments\": [\n    { \"name\": \"Hand\", \"factionId\": 2 }\n  ],\n  \"grounds\": []\n}\n";
             Assert.True(WaitUntil(() => peer.Received("VH_FactionsAllSync").Any(a => Roster(a).TryGetValue("Hand", out int f) && f == 2),
-                () => File.WriteAllText(path, json)));
+                () => EditFile(path, json)));
             Assert.Equal(2, HouseholdData.GetFactionId("Hand"));
             Assert.NotEmpty(peer.Received("VH_GroundsSync"));
         }

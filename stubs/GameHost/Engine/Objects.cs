@@ -59,6 +59,10 @@ namespace UnityEngine
             else obj.m_destroyed = true;
         }
 
+        /// <summary>Every live object of that type in an active GameObject.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object => GameObject.s_live.Where(g => g.activeInHierarchy)
+            .SelectMany(g => g.m_components.OfType<T>().Concat(g is T t ? new[] { t } : new T[0])).ToArray();
+
         public static void DontDestroyOnLoad(Object target)
         {
             // There is one scene and it never unloads, so every object already survives.
