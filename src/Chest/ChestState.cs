@@ -278,8 +278,8 @@ namespace ValheimHouseholds.Chest
                 var dir = Path.GetDirectoryName(_statePath);
                 var fileName = Path.GetFileName(_statePath);
 
-                // Watches only the state file. Writes by Save also trigger this watcher and cause
-                // a reload.
+                // Watches only the state file. Writes by Save also trigger this watcher, but Save
+                // resets the debounce, so they cause no reload.
                 _watcher = new FileSystemWatcher(dir!, fileName)
                 {
                     NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite,
@@ -498,6 +498,9 @@ namespace ValheimHouseholds.Chest
                 sb.AppendLine("  ]");
                 sb.AppendLine("}");
 
+                // Counts as the last reload, so the debounce drops the change event this write raises;
+                // reloading it would clear the tally on the watcher's thread while a command reads it.
+                _lastReload = DateTime.UtcNow;
                 File.WriteAllText(_statePath, sb.ToString());
             }
             catch (Exception ex)

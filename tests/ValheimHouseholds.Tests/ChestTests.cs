@@ -35,7 +35,7 @@ namespace ValheimHouseholds.Tests
         private static List<string> Banners(ZNetPeer peer) =>
             peer.Received("VH_ChestBanner").Select(a => new ZPackage(((ZPackage)a[0]).GetArray()).ReadString()).ToList();
 
-        private bool StatusShows(string line) => WaitUntil(() => _game.Run("vh_chest_status").Contains(line), null, 3000);
+        private bool StatusShows(string line) => _game.Run("vh_chest_status").Contains(line);
 
         [Fact]
         public void TheServerCreditsDepositsAnnouncesThemAndFreezesOnCompletion()
