@@ -236,6 +236,7 @@ public class Hud : MonoBehaviour
 {
     public static Hud instance;
     private string m_shownGuardianPower = "";
+    private Player m_shownFor;
 
     private void Awake() { instance = this; }
 
@@ -245,7 +246,11 @@ public class Hud : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateGuardianPower(Player player) => m_shownGuardianPower = player.GetGuardianPowerName();
+    public void UpdateGuardianPower(Player player)
+    {
+        m_shownGuardianPower = player.GetGuardianPowerName();
+        m_shownFor = player;
+    }
 
     /// <summary>The power button: starts the local player's power.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -254,8 +259,8 @@ public class Hud : MonoBehaviour
         if (Player.m_localPlayer != null) Player.m_localPlayer.StartGuardianPower();
     }
 
-    /// <summary>Host: the power the HUD shows; empty for none.</summary>
-    public string GetShownGuardianPower() => m_shownGuardianPower;
+    /// <summary>Host: the power the HUD shows for the local player; empty for none.</summary>
+    public string GetShownGuardianPower() => m_shownFor != null && m_shownFor == Player.m_localPlayer ? m_shownGuardianPower : "";
 }
 
 public class ItemStand : MonoBehaviour
