@@ -138,7 +138,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => m_components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.m_destroyed);
-        public T[] GetComponents<T>() => m_components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>() => GetComponentsInChildren<T>(false).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
@@ -197,7 +196,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -209,7 +207,6 @@ namespace UnityEngine
         public void Invoke(string methodName, float time) => m_invokes.Add((methodName, Time.time + time, -1f));
         public void InvokeRepeating(string methodName, float time, float repeatRate) => m_invokes.Add((methodName, Time.time + time, repeatRate));
         public void CancelInvoke(string methodName) => m_invokes.RemoveAll(i => i.method == methodName);
-        public bool IsInvoking(string methodName) => m_invokes.Any(i => i.method == methodName);
 
         internal void RunDueInvokes()
         {
@@ -225,7 +222,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform m_parent;
         internal readonly List<Transform> m_children = new List<Transform>();
@@ -234,9 +231,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
-        public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
 
         public Vector3 lossyScale => m_parent == null ? localScale : Vector3.Scale(m_parent.lossyScale, localScale);
 
@@ -417,8 +411,6 @@ namespace UnityEngine
             foreach (FieldInfo f in SerializedFields(source.GetType()))
                 f.SetValue(target, CopyValue(f.GetValue(source), map));
             if (source is Behaviour sb) ((Behaviour)target).enabled = sb.enabled;
-            if (source is Renderer sr) ((Renderer)target).enabled = sr.enabled;
-            if (source is Collider sc) ((Collider)target).enabled = sc.enabled;
         }
 
         private static object CopyValue(object value, Dictionary<object, object> map)

@@ -76,12 +76,6 @@ namespace UnityEngine
             m_pixels = (Color[])colors.Clone();
         }
 
-        public Color[] GetPixels()
-        {
-            if (!isReadable) throw new InvalidOperationException("Texture is not readable");
-            return (Color[])m_pixels.Clone();
-        }
-
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             if (makeNoLongerReadable) isReadable = false;

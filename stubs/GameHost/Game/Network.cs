@@ -135,12 +135,6 @@ public class ZNet : MonoBehaviour
         return peer;
     }
 
-    public void Disconnect(ZNetPeer peer)
-    {
-        m_peers.Remove(peer);
-        ZRoutedRpc.instance?.RemovePeer(peer);
-    }
-
     /// <summary>Host: puts a host name on the server's admin list.</summary>
     public void AddAdmin(string hostName) => m_adminList.Add(hostName);
 }
@@ -171,8 +165,6 @@ public class ZRoutedRpc
         m_peers.Add(peer);
         if (peer.m_server) m_serverPeerID = peer.m_uid;
     }
-
-    public void RemovePeer(ZNetPeer peer) => m_peers.Remove(peer);
 
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = (sender, args) => f(sender, (T)args[0]);
 
@@ -226,7 +218,6 @@ public class ZPackage
     public void SetPos(int pos) => m_stream.Position = pos;
 
     public void Write(int data) => m_writer.Write(data);
-    public void Write(long data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
@@ -239,7 +230,6 @@ public class ZPackage
     }
 
     public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
     public bool ReadBool() => m_reader.ReadBoolean();
     public float ReadSingle() => m_reader.ReadSingle();
     public string ReadString() => m_reader.ReadString();
@@ -255,12 +245,10 @@ public class ZPackage
 
 public struct ZDOID : IEquatable<ZDOID>
 {
-    public static readonly ZDOID None = new ZDOID(0L, 0u);
     public long UserID;
     public uint ID;
 
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
-    public bool IsNone() => UserID == 0L && ID == 0u;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID z && Equals(z);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
@@ -279,10 +267,8 @@ public class ZDO
     private Quaternion m_rotation = Quaternion.identity;
 
     public void Set(string name, bool value) => m_values[name] = value;
-    public void Set(string name, int value) => m_values[name] = value;
     public void Set(string name, string value) => m_values[name] = value;
     public bool GetBool(string name, bool defaultValue = false) => m_values.TryGetValue(name, out var v) && v is bool b ? b : defaultValue;
-    public int GetInt(string name, int defaultValue = 0) => m_values.TryGetValue(name, out var v) && v is int i ? i : defaultValue;
     public string GetString(string name, string defaultValue = "") => m_values.TryGetValue(name, out var v) && v is string s ? s : defaultValue;
 
     public int GetPrefab() => m_prefab;

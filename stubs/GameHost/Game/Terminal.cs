@@ -18,7 +18,6 @@ public class Terminal : MonoBehaviour
     {
         /// <summary>The typed words; Args[0] is the command word.</summary>
         public string[] Args;
-        public string FullLine;
         public Terminal Context;
     }
 
@@ -26,8 +25,6 @@ public class Terminal : MonoBehaviour
     {
         public string Command;
         public string Description;
-        public bool IsCheat;
-        public bool OnlyAdmin;
         private readonly ConsoleEvent m_action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false, bool isNetwork = false,
@@ -36,8 +33,6 @@ public class Terminal : MonoBehaviour
         {
             Command = command.ToLowerInvariant();
             Description = description;
-            IsCheat = isCheat;
-            OnlyAdmin = onlyAdmin;
             m_action = action;
             commands[Command] = this;
         }
@@ -72,6 +67,6 @@ public class Terminal : MonoBehaviour
             AddString("Unknown command: " + words[0]);
             return;
         }
-        command.RunAction(new ConsoleEventArgs { Args = words, FullLine = text, Context = this });
+        command.RunAction(new ConsoleEventArgs { Args = words, Context = this });
     }
 }
