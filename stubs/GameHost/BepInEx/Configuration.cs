@@ -139,10 +139,7 @@ namespace BepInEx.Configuration
             if (m_unclaimed.TryGetValue((section, key), out string raw))
             {
                 m_unclaimed.Remove((section, key));
-                m_reloading = true;
-                try { entry.SetSerializedValue(raw); }
-                catch (Exception) { /* an unreadable value keeps the default */ }
-                finally { m_reloading = false; }
+                LoadValue(entry, raw);
             }
             else
             {
@@ -165,20 +162,23 @@ namespace BepInEx.Configuration
                 if (eq > 0) values[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
             }
 
-            m_reloading = true;
-            try
+            foreach (var entry in m_entries)
             {
-                foreach (var entry in m_entries)
-                {
-                    var id = (entry.Definition.Section, entry.Definition.Key);
-                    if (!values.TryGetValue(id, out string raw)) continue;
-                    values.Remove(id);
-                    try { entry.SetSerializedValue(raw); }
-                    catch (Exception) { /* an unreadable value keeps the current one */ }
-                }
+                var id = (entry.Definition.Section, entry.Definition.Key);
+                if (!values.TryGetValue(id, out string raw)) continue;
+                values.Remove(id);
+                LoadValue(entry, raw);
             }
-            finally { m_reloading = false; }
             m_unclaimed = values;
+        }
+
+        /// <summary>Sets the entry from the file's text without saving; an unreadable value keeps the current one.</summary>
+        private void LoadValue(ConfigEntryBase entry, string raw)
+        {
+            m_reloading = true;
+            try { entry.SetSerializedValue(raw); }
+            catch (Exception) { /* keeps the current value */ }
+            finally { m_reloading = false; }
         }
 
         public void Save()

@@ -59,9 +59,9 @@ namespace UnityEngine
             else obj.m_destroyed = true;
         }
 
-        /// <summary>Every live object of that type in an active GameObject.</summary>
-        public static T[] FindObjectsOfType<T>() where T : Object => GameObject.s_live.Where(g => g.activeInHierarchy)
-            .SelectMany(g => g.m_components.OfType<T>().Concat(g is T t ? new[] { t } : new T[0])).ToArray();
+        /// <summary>Every live component of that type in an active GameObject.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Component => GameObject.s_live.Where(g => g.activeInHierarchy)
+            .SelectMany(g => g.m_components.OfType<T>()).ToArray();
 
         public static void DontDestroyOnLoad(Object target)
         {
