@@ -15,9 +15,6 @@ namespace ValheimHouseholds.Tests
         private readonly GameFixture _game;
         public ChestTests(GameFixture game) { _game = game; }
 
-        private static GameObject PlaceAt(string prefab, Vector3 at) =>
-            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
-
         private static ZDOID Chest(string prefab = "piece_vh_household_chest") => PlaceAt(prefab, Vector3.zero).GetComponent<ZNetView>().GetZDO().m_uid;
 
         /// <summary>The peer deposits one item into the chest on this server; returns the ack it gets.</summary>
@@ -33,18 +30,24 @@ namespace ValheimHouseholds.Tests
         }
 
         private static List<string> Banners(ZNetPeer peer) =>
-            peer.Received("VH_ChestBanner").Select(a => new ZPackage(((ZPackage)a[0]).GetArray()).ReadString()).ToList();
+            peer.Received("VH_ChestBanner").Select(a => Sent(a).ReadString()).ToList();
+
+        /// <summary>A dedicated server where Ragnar, of faction 1, is connected.</summary>
+        private ZNetPeer ServerWithRagnar()
+        {
+            _game.NewSession(ZNet.SessionType.Dedicated);
+            HouseholdData.SetFaction("Ragnar", 1);
+            return ZNet.instance.Connect("Ragnar", "ragnar-host");
+        }
 
         private bool StatusShows(string line) => _game.Run("vh_chest_status").Contains(line);
 
         [Fact]
         public void TheServerCreditsDepositsAnnouncesThemAndFreezesOnCompletion()
         {
-            _game.NewSession(ZNet.SessionType.Dedicated);
             using var items = Set(ConfigValues.ChestDetectedItems, "ArmorWolfChest, TrophyBonemass");
             using var mode = Set(ConfigValues.ChestFreezeMode, "All");
-            HouseholdData.SetFaction("Ragnar", 1);
-            var ragnar = ZNet.instance.Connect("Ragnar", "ragnar-host");
+            var ragnar = ServerWithRagnar();
             var other = ZNet.instance.Connect("Sigrid", "sigrid-host");
             ZDOID chest = Chest();
 
@@ -72,10 +75,8 @@ namespace ValheimHouseholds.Tests
         [Fact]
         public void DepositsThatDoNotCountAreAckedFalseAndNotRecorded()
         {
-            _game.NewSession(ZNet.SessionType.Dedicated);
             using var items = Set(ConfigValues.ChestDetectedItems, "ArmorWolfChest, Trophy");
-            HouseholdData.SetFaction("Ragnar", 1);
-            var ragnar = ZNet.instance.Connect("Ragnar", "ragnar-host");
+            var ragnar = ServerWithRagnar();
             var stranger = ZNet.instance.Connect("Stranger", "stranger-host");
             ZDOID chest = Chest();
 
@@ -96,11 +97,9 @@ namespace ValheimHouseholds.Tests
         [Fact]
         public void AnyCompletesOnTheFirstListedItemAndAllOnlyOnEvery()
         {
-            _game.NewSession(ZNet.SessionType.Dedicated);
             using var items = Set(ConfigValues.ChestDetectedItems, "ArmorWolfChest, TrophyBonemass");
-            HouseholdData.SetFaction("Ragnar", 1);
+            var ragnar = ServerWithRagnar();
             HouseholdData.SetFaction("Sigrid", 2);
-            var ragnar = ZNet.instance.Connect("Ragnar", "ragnar-host");
             var sigrid = ZNet.instance.Connect("Sigrid", "sigrid-host");
             ZDOID chest = Chest();
 
@@ -173,12 +172,10 @@ namespace ValheimHouseholds.Tests
         [Fact]
         public void DepositsAndCompletionPostToTheWebhook()
         {
-            _game.NewSession(ZNet.SessionType.Dedicated);
             using var items = Set(ConfigValues.ChestDetectedItems, "ArmorWolfChest");
             using var mode = Set(ConfigValues.ChestFreezeMode, "Any");
             using var freezePosts = Set(ConfigValues.DiscordPostFreezeToggle, false);
-            HouseholdData.SetFaction("Ragnar", 1);
-            var ragnar = ZNet.instance.Connect("Ragnar", "ragnar-host");
+            var ragnar = ServerWithRagnar();
             using var webhook = new Webhook();
             Assert.True(Deposit(ragnar, Chest(), "ArmorWolfChest"));
             var bodies = new[] { webhook.NextBody(), webhook.NextBody() };

@@ -18,7 +18,7 @@ namespace ValheimHouseholds.Tests
         /// <summary>(you frozen, world frozen, subtitle) of the peer's last VH_FreezeSync.</summary>
         private static (bool, bool, string) LastFreeze(ZNetPeer peer)
         {
-            var pkg = new ZPackage(((ZPackage)peer.Received("VH_FreezeSync").Last()[0]).GetArray());
+            var pkg = Sent(peer.Received("VH_FreezeSync").Last());
             return (pkg.ReadBool(), pkg.ReadBool(), pkg.ReadString());
         }
 
@@ -96,8 +96,8 @@ namespace ValheimHouseholds.Tests
             _game.NewSession(ZNet.SessionType.Client, "Ragnar");
             long server = ZNet.instance.GetServerPeer().m_uid;
             var player = Player.m_localPlayer;
-            var boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(20f, 0f, 0f), Quaternion.identity);
-            var raft = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("raft"), new Vector3(40f, 0f, 0f), Quaternion.identity);
+            var boar = PlaceAt("Boar", new Vector3(20f, 0f, 0f));
+            var raft = PlaceAt("raft", new Vector3(40f, 0f, 0f));
             ZRoutedRpc.instance.Deliver(server, "VH_FreezeSync", Package(true, true, "raid"));
 
             Vector3 start = player.transform.position, boarAt = boar.transform.position, raftAt = raft.transform.position;
@@ -127,7 +127,7 @@ namespace ValheimHouseholds.Tests
             _game.NewSession(ZNet.SessionType.Client, "Ragnar");
             long server = ZNet.instance.GetServerPeer().m_uid;
             var player = Player.m_localPlayer;
-            var boar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), new Vector3(20f, 0f, 0f), Quaternion.identity);
+            var boar = PlaceAt("Boar", new Vector3(20f, 0f, 0f));
             ZRoutedRpc.instance.Deliver(server, "VH_FreezeSync", Package(false, false, ""));
             player.RPC_Damage(server, new HitData { m_damage = 10f });
             Assert.Equal(90f, player.GetHealth());

@@ -112,10 +112,17 @@ namespace ValheimHouseholds.Tests
             return pkg;
         }
 
+        /// <summary>The package a peer was sent, as a copy read from its start.</summary>
+        public static ZPackage Sent(object[] args) => new ZPackage(((ZPackage)args[0]).GetArray());
+
+        /// <summary>The game's prefab of that name, instantiated in the world at the point.</summary>
+        public static GameObject PlaceAt(string prefab, Vector3 at) =>
+            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
+
         /// <summary>A reply package: a count, then that many lines.</summary>
         public static List<string> ReplyLines(object[] args)
         {
-            var pkg = new ZPackage(((ZPackage)args[0]).GetArray());
+            var pkg = Sent(args);
             return Enumerable.Range(0, pkg.ReadInt()).Select(_ => pkg.ReadString()).ToList();
         }
 

@@ -2,6 +2,7 @@ using System.Linq;
 using UnityEngine;
 using WardIsLove.Util;
 using Xunit;
+using static ValheimHouseholds.Tests.GameFixture;
 
 namespace ValheimHouseholds.Tests
 {
@@ -45,13 +46,13 @@ namespace ValheimHouseholds.Tests
             Assert.Null(bubble.GetComponent<Collider>());
             Assert.NotNull(GameObject.Find("VH_Grounds_1").transform.Find("GroundsFlag"));
             Assert.Contains("\"grounds\": [\n    { \"factionId\": 1", System.IO.File.ReadAllText(System.IO.Path.Combine(_game.ConfigDir, "ValheimHouseholds.json")));
-            Assert.Equal(1, new ZPackage(((ZPackage)peer.Received("VH_GroundsSync").Last()[0]).GetArray()).ReadInt());
+            Assert.Equal(1, Sent(peer.Received("VH_GroundsSync").Last()).ReadInt());
 
             Assert.Equal(new[] { "Usage: vh_setgrounds <red|white|blue> (run in-game; your position is the centre)" }, _game.Run("vh_setgrounds purple"));
             Assert.Equal(new[] { "Stormwind (Blue Team) has no grounds set." }, _game.Run("vh_cleargrounds blue"));
             Assert.Equal(new[] { "Cleared Ironforge (Red Team) grounds." }, _game.Run("vh_cleargrounds 1"));
             Assert.Null(GameObject.Find("VH_Grounds_1"));
-            Assert.Equal(0, new ZPackage(((ZPackage)peer.Received("VH_GroundsSync").Last()[0]).GetArray()).ReadInt());
+            Assert.Equal(0, Sent(peer.Received("VH_GroundsSync").Last()).ReadInt());
 
             _game.NewSession(ZNet.SessionType.Dedicated);
             Assert.Equal(new[] { "Stand in the world to set grounds (your position is the centre)." }, _game.Run("vh_setgrounds red"));
@@ -118,8 +119,8 @@ namespace ValheimHouseholds.Tests
             SetGrounds("blue", At(0f, 0f));
             SetGrounds("red", At(200f, 0f));
             var player = Player.m_localPlayer;
-            Door Door(Vector3 at) => Object.Instantiate(ZNetScene.instance.GetPrefab("wood_door"), at, Quaternion.identity).GetComponent<Door>();
-            Container Chest(Vector3 at) => Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), at, Quaternion.identity).GetComponent<Container>();
+            Door Door(Vector3 at) => PlaceAt("wood_door", at).GetComponent<Door>();
+            Container Chest(Vector3 at) => PlaceAt("piece_chest_wood", at).GetComponent<Container>();
 
             MessageHud.instance.TakeMessages();
             var door = Door(At(5f, 0f));

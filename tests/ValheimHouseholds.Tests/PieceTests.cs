@@ -64,7 +64,7 @@ namespace ValheimHouseholds.Tests
 
         private static TeleportWorld PlacePortal(string prefab, Vector3 at, string tag = null)
         {
-            var portal = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<TeleportWorld>();
+            var portal = PlaceAt(prefab, at).GetComponent<TeleportWorld>();
             if (tag != null) portal.SetText(tag);
             return portal;
         }

@@ -15,7 +15,7 @@ namespace ValheimHouseholds.Tests
 
         private static Dictionary<string, int> Roster(object[] args)
         {
-            var pkg = new ZPackage(((ZPackage)args[0]).GetArray());
+            var pkg = Sent(args);
             return Enumerable.Range(0, pkg.ReadInt()).ToDictionary(_ => pkg.ReadString(), _ => pkg.ReadInt());
         }
 
