@@ -36,7 +36,7 @@ namespace Jotunn
             GameObject basePrefab = Managers.PrefabManager.Cache.GetPrefab<GameObject>(baseName);
             if (basePrefab == null)
             {
-                Console.WriteLine($"[Error  :    Jotunn] Base prefab '{baseName}' for '{name}' not found");
+                new BepInEx.Logging.ManualLogSource("Jotunn").LogError($"Base prefab '{baseName}' for '{name}' not found");
                 return null;
             }
             GameObject clone = UnityEngine.Object.Instantiate(basePrefab, PrefabHolder);
