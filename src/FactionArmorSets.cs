@@ -11,15 +11,15 @@ using Jotunn.Managers;
 namespace ValheimHouseholds
 {
     /// <summary>
-    /// Registers the faction armour sets once vanilla prefabs exist: for each faction in
-    /// FactionShirts.Factions, a helmet, chest armour, legs and a Lox cape with the configured stats,
-    /// plus Troll hide and Bronze pieces that keep their vanilla armour and add the configured bonus.
+    /// Registers the faction armor sets once vanilla prefabs exist: for each faction in
+    /// FactionShirts.Factions, a helmet, chest armor, legs and a Lox cape with the configured stats,
+    /// plus Troll hide and Bronze pieces that keep their vanilla armor and add the configured bonus.
     /// </summary>
     public static class FactionArmorSets
     {
         /// <summary>
         /// One row per piece and faction: the item id is "Faction" + Id + faction, e.g.
-        /// "FactionHelmetRed". Apply gets the shared data and the cloned piece's vanilla armour.
+        /// "FactionHelmetRed". Apply gets the shared data and the cloned piece's vanilla armor.
         /// </summary>
         private static readonly ArmorPiece[] Pieces =
         {
@@ -98,7 +98,7 @@ namespace ValheimHouseholds
             s.m_setSize           = 0;
 
             // Captured before any stats are applied, so the Troll and Bronze bonuses are always added
-            // to the vanilla armour, however often the stats are reapplied.
+            // to the vanilla armor, however often the stats are reapplied.
             float vanillaArmor = s.m_armor;
             piece.Apply(s, vanillaArmor);
 

@@ -538,6 +538,9 @@ namespace ValheimHouseholds
             // get past the check.
             if ((now - _lastReload).TotalMilliseconds < 500) return;
             _lastReload = now;
+            // A save empties the file before it writes it, so the read waits out the rest of the
+            // burst; the window's later events are still dropped.
+            System.Threading.Thread.Sleep(250);
             lock (_lock)
             {
                 try

@@ -51,6 +51,8 @@ namespace ValheimHouseholds
             ConfigValues.LocalCanBypass = false;
             ConfigValues.LocalFactionId = 0;
             ConfigValues.SyncedFactionNames = null;
+            ConfigValues.LocalIsFrozen = false;
+            ConfigValues.WorldIsFrozen = false;
             FactionMap.Replace(null);
 
             // Receives the server's per-peer decision on whether admin bypass is allowed.
@@ -550,7 +552,7 @@ namespace ValheimHouseholds
                     return false;
                 }
             }
-            else if (insideWard && !WardIsLoveHelper.IsPermittedInWard(ward, __instance))
+            else if (insideWard && !isOwnGrounds && !WardIsLoveHelper.IsPermittedInWard(ward, __instance))
             {
                 if (canBypass) return true;
                 __instance.Message(MessageHud.MessageType.TopLeft,

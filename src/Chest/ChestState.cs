@@ -294,6 +294,9 @@ namespace ValheimHouseholds.Chest
                     if ((now - _lastReload).TotalMilliseconds < 500)
                         return;
                     _lastReload = now;
+                    // A save empties the file before it writes it, so the read waits out the rest
+                    // of the burst.
+                    System.Threading.Thread.Sleep(250);
                     Load();
                 };
 

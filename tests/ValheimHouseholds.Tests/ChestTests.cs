@@ -218,10 +218,10 @@ namespace ValheimHouseholds.Tests
             _game.Run("vh_chest_test 3 TrophyEikthyr");
             string path = Path.Combine(_game.ConfigDir, "HouseholdChestDeposits.json");
             string saved = File.ReadAllText(path);
-            Assert.True(WaitUntil(() => _game.Run("vh_chest_status").Contains("Stormwind (Blue Team): TrophyEikthyr x7"),
-                () => EditFile(path, saved.Replace("\"count\": 1", "\"count\": 7"))));
-            Assert.True(WaitUntil(() => _game.Run("vh_chest_status").Contains("Stormwind (Blue Team): TrophyEikthyr x1"),
-                () => EditFile(path, saved)));
+            SaveFile(path, saved.Replace("\"count\": 1", "\"count\": 7"));
+            Assert.True(WaitUntil(() => _game.Run("vh_chest_status").Contains("Stormwind (Blue Team): TrophyEikthyr x7")));
+            SaveFile(path, saved, emptyFirst: true);
+            Assert.True(WaitUntil(() => _game.Run("vh_chest_status").Contains("Stormwind (Blue Team): TrophyEikthyr x1")));
         }
     }
 }

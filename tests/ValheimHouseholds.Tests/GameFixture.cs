@@ -43,7 +43,6 @@ namespace ValheimHouseholds.Tests
         public void NewSession(ZNet.SessionType type = ZNet.SessionType.ListenServer, string player = "Host")
         {
             if (ValheimHouseholds.Utils.FreezeManager.IsFrozen) ValheimHouseholds.Utils.FreezeManager.SetFrozen(false);
-            ConfigValues.LocalIsFrozen = ConfigValues.WorldIsFrozen = false;
             ConfigValues.LocalDamageImmunityUntilTime = 0f;
             foreach (string file in new[] { "ValheimHouseholds.json", "HouseholdChestDeposits.json", "FreezeState.json" })
                 File.Delete(Path.Combine(ConfigDir, file));
@@ -86,6 +85,17 @@ namespace ValheimHouseholds.Tests
             private readonly Action _undo;
             public Restore(Action undo) { _undo = undo; }
             public void Dispose() => _undo();
+        }
+
+        /// <summary>
+        /// Saves a hand edit as an editor does, past the debounce of the last save: one truncating
+        /// write, or (emptyFirst) the file emptied and written 20 ms later.
+        /// </summary>
+        public static void SaveFile(string path, string text, bool emptyFirst = false)
+        {
+            Thread.Sleep(600);
+            if (emptyFirst) { File.WriteAllText(path, ""); Thread.Sleep(20); }
+            File.WriteAllText(path, text);
         }
 
         /// <summary>

@@ -88,6 +88,9 @@ namespace ValheimHouseholds.Tests
             try
             {
                 Assert.Equal("You are not permitted to build in this ward.", Place("stone_wall_1x1", At(105f, 100f)));
+                SetGrounds("red", At(100f, 100f));
+                Assert.Equal("placed", Place("stone_wall_1x1", At(105f, 100f)));
+                _game.Run("vh_cleargrounds red");
                 wardScript.m_permitted.Add(Player.m_localPlayer.GetPlayerID());
                 Assert.Equal("placed", Place("stone_wall_1x1", At(105f, 100f)));
             }

@@ -109,8 +109,11 @@ namespace ValheimHouseholds.Tests
             Assert.Equal("Server Two", ConfigValues.GetFactionName(2));
             Assert.Equal(2, Utils.GroundsMap.ForeignGroundsAt(new Vector3(10f, 0f, 20f), 1));
 
+            ZRoutedRpc.instance.Deliver(server, "VH_FreezeSync", Package(true, true, "raid"));
+
             new ZRoutedRpc(false);
             Assert.Equal((0, false, 0), (ConfigValues.LocalFactionId, ConfigValues.LocalCanBypass, FactionMap.GetFactionId("sigrid")));
+            Assert.Equal((false, false), (ConfigValues.LocalIsFrozen, ConfigValues.WorldIsFrozen));
             Assert.Equal("Frosthelm (White Team)", ConfigValues.GetFactionName(2));
         }
 
@@ -223,9 +226,15 @@ namespace ValheimHouseholds.Tests
             var peer = ZNet.instance.Connect("Sigrid", "sigrid-host");
             string path = Path.Combine(_game.ConfigDir, "ValheimHouseholds.json");
             string json = "{\n  \"pvpState\": 0,\n  \"playerAssignments\": [\n    { \"name\": \"Hand\", \"factionId\": 2 }\n  ],\n  \"grounds\": []\n}\n";
-            Assert.True(WaitUntil(() => peer.Received("VH_FactionsAllSync").Any(a => Roster(a).TryGetValue("Hand", out int f) && f == 2),
-                () => EditFile(path, json)));
-            Assert.Equal(2, HouseholdData.GetFactionId("Hand"));
+            System.Threading.Thread.Sleep(600); // the session's own first save is reloaded and pushed first
+            foreach (string name in new[] { "Hand", "Foot" })
+            {
+                int sent = peer.Received("VH_FactionsAllSync").Count;
+                SaveFile(path, json.Replace("Hand", name), emptyFirst: name == "Foot");
+                Assert.True(WaitUntil(() => peer.Received("VH_FactionsAllSync").Count > sent));
+                Assert.All(peer.Received("VH_FactionsAllSync").Skip(sent), a => Assert.Equal(new Dictionary<string, int> { [name] = 2 }, Roster(a)));
+            }
+            Assert.Equal(2, HouseholdData.GetFactionId("Foot"));
             Assert.NotEmpty(peer.Received("VH_GroundsSync"));
         }
     }
