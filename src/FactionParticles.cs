@@ -15,6 +15,7 @@ namespace ValheimHouseholds
 
         private Player _player;
         private ParticleSystem _ps;
+        private Material _material;
         /// <summary>
         /// -1 matches no faction id, so the first refresh always applies a colour, including gray
         /// for unassigned (0).
@@ -62,6 +63,12 @@ namespace ValheimHouseholds
             if (factionId == _currentFactionId) return;
             _currentFactionId = factionId;
             ApplyFaction(factionId);
+        }
+
+        private void OnDestroy()
+        {
+            // The material was made for this player alone; the glow texture stays shared.
+            if (_material != null) Destroy(_material);
         }
 
         private void ApplyFaction(int factionId)
@@ -182,7 +189,7 @@ namespace ValheimHouseholds
                 var rend = child.GetComponent<ParticleSystemRenderer>();
                 // Each player gets its own material, while the glow texture is shared by all of
                 // them.
-                var mat  = new Material(shader);
+                var mat  = _material = new Material(shader);
                 mat.mainTexture = GetSoftDotTexture();
                 rend.material   = mat;
                 rend.renderMode = ParticleSystemRenderMode.Billboard;

@@ -31,7 +31,7 @@ namespace ValheimHouseholds
         private static readonly string DataFilePath = Path.Combine(Paths.ConfigPath, "ValheimHouseholds.json");
         private static readonly object _lock = new object();
         private static FileSystemWatcher _watcher;
-        private static DateTime _lastReload = DateTime.MinValue;
+        private static System.Threading.Timer _reloadTimer;
 
         // ---------------------------------------------------------
         // P: PvP-Zustand (persistent, server-authoritative)
@@ -314,6 +314,8 @@ namespace ValheimHouseholds
                         case 'n': sb.Append('\n'); break;
                         case 'r': sb.Append('\r'); break;
                         case 't': sb.Append('\t'); break;
+                        case 'u' when i + 5 < obj.Length && int.TryParse(obj.Substring(i + 2, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int code):
+                            sb.Append((char)code); i += 4; break;
                         default: sb.Append(next); break;
                     }
                     i++;
@@ -520,8 +522,11 @@ namespace ValheimHouseholds
                     NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Size,
                     EnableRaisingEvents = true
                 };
-                _watcher.Changed += OnFileChanged;
-                _watcher.Created += OnFileChanged;
+                // Each change event restarts the timer, so a burst of events (an editor empties the
+                // file, then writes it) is read once, whole, 500 ms after its last event.
+                _reloadTimer = new System.Threading.Timer(_ => OnFileChanged(null, null));
+                _watcher.Changed += (_, __) => _reloadTimer.Change(500, System.Threading.Timeout.Infinite);
+                _watcher.Created += (_, __) => _reloadTimer.Change(500, System.Threading.Timeout.Infinite);
             }
             catch (Exception ex)
             {
@@ -531,16 +536,9 @@ namespace ValheimHouseholds
 
         private static void OnFileChanged(object sender, FileSystemEventArgs e)
         {
-            DateTime now = DateTime.UtcNow;
-            // FileSystemWatcher often raises several events for one write, and our own SaveLocked
-            // also triggers it. The 500 ms window collapses such bursts into one reload.
-            // _lastReload is checked outside the lock, so two events on different threads can both
-            // get past the check.
-            if ((now - _lastReload).TotalMilliseconds < 500) return;
-            _lastReload = now;
-            // A save empties the file before it writes it, so the read waits out the rest of the
-            // burst; the window's later events are still dropped.
-            System.Threading.Thread.Sleep(250);
+            // Called by the reload timer. FileSystemWatcher often raises several events for one
+            // write, and our own SaveLocked also triggers it; the timer collapses such bursts into
+            // one reload.
             lock (_lock)
             {
                 try

@@ -277,10 +277,8 @@ namespace ValheimHouseholds
                 {
                     // Debounce — some editors write the file multiple times in quick succession
                     var now = System.DateTime.UtcNow;
-                    // Events within 500 ms of the last accepted one are dropped. With writes at 0
-                    // ms and 300 ms, one reload happens, and it reads the file as it stands when
-                    // Update runs.
-                    if ((now - _lastReload).TotalMilliseconds < 500) return;
+                    // Each event restarts the 500 ms wait that Update keeps. With writes at 0 ms
+                    // and 300 ms, one reload happens at 800 ms, and it reads the second write.
                     _lastReload = now;
                     _pendingConfigReload = true;
                 };
@@ -294,7 +292,7 @@ namespace ValheimHouseholds
         }
 
         /// <summary>
-        /// MinValue makes the first change event always pass the debounce.
+        /// The time of the last change event; Update reloads 500 ms after it.
         /// </summary>
         private System.DateTime _lastReload = System.DateTime.MinValue;
 
@@ -312,8 +310,11 @@ namespace ValheimHouseholds
         {
             // Update runs every frame; the common case must stay a single flag read.
             if (!_pendingConfigReload) return;
+            // Waits until the file has had no change event for 500 ms, so a save in several writes
+            // is read whole.
+            if ((System.DateTime.UtcNow - _lastReload).TotalMilliseconds < 500) return;
             // The flag is cleared before reloading, so a file change that arrives during the
-            // reload sets it again and triggers another reload on the next frame.
+            // reload sets it again and triggers another reload once its wait is over.
             _pendingConfigReload = false;
             try
             {

@@ -111,14 +111,16 @@ namespace ValheimHouseholds
                         }
 
                         // We need the permission check (via any of the three paths) plus
-                        // GetWardObject and a usable API instance.
+                        // GetWardObject and a usable API instance, or else the m_allAreas scan.
                         bool hasPermission = (_isPermittedMethod != null) || 
                             (_checkAccessMethod != null) ||
                             (_permissionsManagerField != null && _permissionsManagerIsPermittedMethod != null);
-                        // Installed means GetWardObject, an API instance and at least one
-                        // permission path were all found; anything less leaves every check failing
+                        // Installed means at least one permission path and a way to find the ward:
+                        // GetWardObject with an API instance, or the static m_allAreas that
+                        // GetWardAt scans without them; anything less leaves every check failing
                         // open.
-                        bool hasWardDetection = (_getWardObjectMethod != null && hasPermission && _apiInstance != null);
+                        bool hasWardDetection = hasPermission && ((_getWardObjectMethod != null && _apiInstance != null)
+                            || _wardMonoscriptType.GetField("m_allAreas", BindingFlags.Static | BindingFlags.Public) != null);
 
                         Plugin.Log.LogInfo($"  All methods found: {hasWardDetection}");
 

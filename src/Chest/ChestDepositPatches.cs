@@ -76,6 +76,15 @@ namespace ValheimHouseholds.Chest
                     return;
                 }
 
+                // One deposit moves one stack, so its count runs from 1 to the item's stack size.
+                int maxStack = ZNetScene.instance?.GetPrefab(itemName)?.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_maxStackSize ?? 1;
+                if (count < 1 || count > maxStack)
+                {
+                    Plugin.Log.LogWarning($"VH_ChestDeposit: count {count} of '{itemName}' is not one stack");
+                    SendDepositAck(sender, false);
+                    return;
+                }
+
                 string factionName = ConfigValues.GetFactionName(factionId);
 
                 ChestState.RecordDeposit(factionId, itemName, count);
@@ -258,9 +267,9 @@ namespace ValheimHouseholds.Chest
         public static void MoveItemToThis_Prefix() { _patchDepth++; }
         [HarmonyPatch(typeof(Inventory), nameof(Inventory.MoveItemToThis), new System.Type[] { typeof(Inventory), typeof(ItemDrop.ItemData) })]
         [HarmonyPostfix]
-        public static void MoveItemToThis_Postfix(Inventory __instance, Inventory fromInventory, ItemDrop.ItemData item)
+        public static void MoveItemToThis_Postfix(Inventory __instance, Inventory fromInventory, ItemDrop.ItemData item, bool __result)
         {
-            try { if (_patchDepth == 1) RecordDeposit(__instance, fromInventory, item, requirePlayerSource: true); }
+            try { if (_patchDepth == 1 && __result) RecordDeposit(__instance, fromInventory, item, item.m_stack, requirePlayerSource: true); }
             finally { _patchDepth--; }
         }
 
@@ -270,9 +279,9 @@ namespace ValheimHouseholds.Chest
         public static void MoveItemToThisAt_Prefix() { _patchDepth++; }
         [HarmonyPatch(typeof(Inventory), nameof(Inventory.MoveItemToThis), new System.Type[] { typeof(Inventory), typeof(ItemDrop.ItemData), typeof(int), typeof(int), typeof(int) })]
         [HarmonyPostfix]
-        public static void MoveItemToThisAt_Postfix(Inventory __instance, Inventory fromInventory, ItemDrop.ItemData item)
+        public static void MoveItemToThisAt_Postfix(Inventory __instance, Inventory fromInventory, ItemDrop.ItemData item, int amount, bool __result)
         {
-            try { if (_patchDepth == 1) RecordDeposit(__instance, fromInventory, item, requirePlayerSource: true); }
+            try { if (_patchDepth == 1 && __result) RecordDeposit(__instance, fromInventory, item, amount, requirePlayerSource: true); }
             finally { _patchDepth--; }
         }
 
@@ -282,9 +291,9 @@ namespace ValheimHouseholds.Chest
         public static void AddItem_Prefix() { _patchDepth++; }
         [HarmonyPatch(typeof(Inventory), nameof(Inventory.AddItem), new System.Type[] { typeof(ItemDrop.ItemData) })]
         [HarmonyPostfix]
-        public static void AddItem_Postfix(Inventory __instance, ItemDrop.ItemData item)
+        public static void AddItem_Postfix(Inventory __instance, ItemDrop.ItemData item, bool __result)
         {
-            try { if (_patchDepth == 1) RecordDeposit(__instance, null, item, requirePlayerSource: false); }
+            try { if (_patchDepth == 1 && __result) RecordDeposit(__instance, null, item, item.m_stack, requirePlayerSource: false); }
             finally { _patchDepth--; }
         }
 
@@ -294,9 +303,9 @@ namespace ValheimHouseholds.Chest
         public static void AddItemAt_Prefix() { _patchDepth++; }
         [HarmonyPatch(typeof(Inventory), nameof(Inventory.AddItem), new System.Type[] { typeof(ItemDrop.ItemData), typeof(Vector2i) })]
         [HarmonyPostfix]
-        public static void AddItemAt_Postfix(Inventory __instance, ItemDrop.ItemData item)
+        public static void AddItemAt_Postfix(Inventory __instance, ItemDrop.ItemData item, bool __result)
         {
-            try { if (_patchDepth == 1) RecordDeposit(__instance, null, item, requirePlayerSource: false); }
+            try { if (_patchDepth == 1 && __result) RecordDeposit(__instance, null, item, item.m_stack, requirePlayerSource: false); }
             finally { _patchDepth--; }
         }
 
@@ -304,7 +313,7 @@ namespace ValheimHouseholds.Chest
         // Core recorder
         // ======================================================================
 
-        private static void RecordDeposit(Inventory target, Inventory fromInventory, ItemDrop.ItemData item, bool requirePlayerSource)
+        private static void RecordDeposit(Inventory target, Inventory fromInventory, ItemDrop.ItemData item, int count, bool requirePlayerSource)
         {
             if (item == null || target == null) return;
 
@@ -321,8 +330,8 @@ namespace ValheimHouseholds.Chest
             if (zdo == null || !zdo.GetBool("vh_household_chest", false)) return;
 
             string itemName = item.m_dropPrefab?.name?.Replace("(Clone)", "") ?? item.m_shared?.m_name ?? "Unknown";
-            SendDepositRpc(zdo.m_uid, itemName, 1);
-            _pendingConsumes.Enqueue(new PendingConsume { container = container, itemName = itemName, count = 1 });
+            SendDepositRpc(zdo.m_uid, itemName, count);
+            _pendingConsumes.Enqueue(new PendingConsume { container = container, itemName = itemName, count = count });
         }
 
         private static void SendDepositRpc(ZDOID containerZdoid, string itemName, int count)

@@ -17,6 +17,8 @@ namespace ValheimHouseholds.Chest
         private static List<FactionDeposits> _deposits = new List<FactionDeposits>();
         private static DateTime _lastReload = DateTime.MinValue;
         private static FileSystemWatcher? _watcher;
+        private static System.Threading.Timer? _reloadTimer;
+        private static readonly object _lock = new object();
 
         public class ItemDeposit
         {
@@ -40,11 +42,11 @@ namespace ValheimHouseholds.Chest
 
         private static void Load()
         {
-            // Cleared first, so a missing or unreadable file leaves an empty tally rather than
-            // stale entries.
-            _deposits.Clear();
+            // A missing file leaves an empty tally. The file is parsed into a new list that is
+            // swapped in whole, so an unreadable file keeps the tally as it was.
             if (!File.Exists(_statePath))
             {
+                _deposits = new List<FactionDeposits>();
                 Plugin.Log.LogInfo("HouseholdChestDeposits.json not found; starting fresh");
                 return;
             }
@@ -52,7 +54,9 @@ namespace ValheimHouseholds.Chest
             try
             {
                 var json = File.ReadAllText(_statePath);
-                ParseJson(json);
+                var loaded = new List<FactionDeposits>();
+                ParseJson(json, loaded);
+                _deposits = loaded;
                 Plugin.Log.LogInfo($"Loaded chest deposits: {_deposits.Count} factions");
             }
             catch (Exception ex)
@@ -64,7 +68,7 @@ namespace ValheimHouseholds.Chest
         /// <summary>
         /// Minimal JSON parsing for our schema
         /// </summary>
-        private static void ParseJson(string json)
+        private static void ParseJson(string json, List<FactionDeposits> deposits)
         {
             json = json.Trim();
             if (!json.StartsWith("{") || !json.EndsWith("}"))
@@ -88,7 +92,7 @@ namespace ValheimHouseholds.Chest
             {
                 var d = ParseFactionJson(obj.Trim());
                 if (d != null)
-                    _deposits.Add(d);
+                    deposits.Add(d);
             }
         }
 
@@ -144,7 +148,7 @@ namespace ValheimHouseholds.Chest
                 current.Append(c);
             }
 
-            if (current.Length > 0)
+            if (!string.IsNullOrWhiteSpace(current.ToString()))
                 result.Add(current.ToString());
 
             return result;
@@ -280,6 +284,7 @@ namespace ValheimHouseholds.Chest
 
                 // Watches only the state file. Writes by Save also trigger this watcher, but Save
                 // resets the debounce, so they cause no reload.
+                _reloadTimer = new System.Threading.Timer(_ => { lock (_lock) Load(); });
                 _watcher = new FileSystemWatcher(dir!, fileName)
                 {
                     NotifyFilter = NotifyFilters.Size | NotifyFilters.LastWrite,
@@ -289,15 +294,12 @@ namespace ValheimHouseholds.Chest
                 _watcher.Changed += (_, __) =>
                 {
                     var now = DateTime.UtcNow;
-                    // Change events fire several times per write. Events within 500 ms of the last
-                    // reload are dropped.
+                    // Change events within 500 ms of the last save are its own and dropped.
                     if ((now - _lastReload).TotalMilliseconds < 500)
                         return;
-                    _lastReload = now;
-                    // A save empties the file before it writes it, so the read waits out the rest
-                    // of the burst.
-                    System.Threading.Thread.Sleep(250);
-                    Load();
+                    // An editor's save empties the file and then writes it, firing several events:
+                    // each one restarts the timer, so the file is read once, 500 ms after the last.
+                    _reloadTimer!.Change(500, System.Threading.Timeout.Infinite);
                 };
 
                 Plugin.Log.LogInfo("Watching HouseholdChestDeposits.json for changes");
@@ -317,25 +319,29 @@ namespace ValheimHouseholds.Chest
             if (factionId <= 0 || factionId > 3)
                 return;
 
-            var faction = _deposits.FirstOrDefault(f => f.factionId == factionId);
-            if (faction == null)
+            // Locked, as is a reload, so a reload on the watcher's thread cannot drop the deposit.
+            lock (_lock)
             {
-                faction = new FactionDeposits { factionId = factionId };
-                _deposits.Add(faction);
-            }
+                var faction = _deposits.FirstOrDefault(f => f.factionId == factionId);
+                if (faction == null)
+                {
+                    faction = new FactionDeposits { factionId = factionId };
+                    _deposits.Add(faction);
+                }
 
-            // Item names are compared case-sensitively, and count is added unchecked, so a
-            // negative count lowers the tally.
-            var item = faction.items.FirstOrDefault(i => i.name == itemName);
-            if (item == null)
-            {
-                item = new ItemDeposit { name = itemName, count = 0, firstDepositUtcTicks = DateTime.UtcNow.Ticks };
-                faction.items.Add(item);
-            }
+                // Item names are compared case-sensitively, and count is added unchecked, so a
+                // negative count lowers the tally.
+                var item = faction.items.FirstOrDefault(i => i.name == itemName);
+                if (item == null)
+                {
+                    item = new ItemDeposit { name = itemName, count = 0, firstDepositUtcTicks = DateTime.UtcNow.Ticks };
+                    faction.items.Add(item);
+                }
 
-            item.count += count;
-            // Every deposit rewrites the whole file.
-            Save();
+                item.count += count;
+                // Every deposit rewrites the whole file.
+                Save();
+            }
         }
 
         /// <summary>
@@ -360,11 +366,14 @@ namespace ValheimHouseholds.Chest
         {
             // Unknown factions are not created here. Completion is only recorded for a faction
             // that already has deposits.
-            var faction = _deposits.FirstOrDefault(f => f.factionId == factionId);
-            if (faction != null)
+            lock (_lock)
             {
-                faction.completionAnnouncedUtcTicks = DateTime.UtcNow.Ticks;
-                Save();
+                var faction = _deposits.FirstOrDefault(f => f.factionId == factionId);
+                if (faction != null)
+                {
+                    faction.completionAnnouncedUtcTicks = DateTime.UtcNow.Ticks;
+                    Save();
+                }
             }
         }
 
@@ -447,16 +456,19 @@ namespace ValheimHouseholds.Chest
         /// </summary>
         public static void Reset(int factionIdOrZero)
         {
-            if (factionIdOrZero == 0)
+            lock (_lock)
             {
-                _deposits.Clear();
-            }
-            else
-            {
-                _deposits.RemoveAll(f => f.factionId == factionIdOrZero);
-            }
+                if (factionIdOrZero == 0)
+                {
+                    _deposits.Clear();
+                }
+                else
+                {
+                    _deposits.RemoveAll(f => f.factionId == factionIdOrZero);
+                }
 
-            Save();
+                Save();
+            }
         }
 
         /// <summary>
@@ -501,8 +513,8 @@ namespace ValheimHouseholds.Chest
                 sb.AppendLine("  ]");
                 sb.AppendLine("}");
 
-                // Counts as the last reload, so the debounce drops the change event this write raises;
-                // reloading it would clear the tally on the watcher's thread while a command reads it.
+                // Counts as the last reload, so the debounce drops the change event this write raises
+                // rather than reading back what was just written.
                 _lastReload = DateTime.UtcNow;
                 File.WriteAllText(_statePath, sb.ToString());
             }

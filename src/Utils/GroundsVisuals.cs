@@ -23,8 +23,10 @@ namespace ValheimHouseholds.Utils
             foreach (var root in _roots)
             {
                 // The null check covers objects Unity already destroyed, such as on a scene
-                // change.
-                if (root != null) Object.Destroy(root);
+                // change. Each material was made for its renderer in SetColor, so it goes too.
+                if (root == null) continue;
+                foreach (var renderer in root.GetComponentsInChildren<Renderer>()) Object.Destroy(renderer.sharedMaterial);
+                Object.Destroy(root);
             }
             // Old visuals are cleared before the null check, so Refresh(null) removes every
             // bubble.

@@ -54,8 +54,11 @@ namespace ValheimHouseholds.Tests
             string cfg = Path.Combine(_game.ConfigDir, "com.velterix.valheimhouseholds.cfg");
             try
             {
-                Assert.True(WaitUntil(() => !ConfigValues.BlockBossPowers.Value,
-                    () => EditFile(cfg, File.ReadAllText(cfg).Replace("BlockBossPowers = true", "BlockBossPowers = false"))));
+                // Saved as an editor does, emptied first, while the game runs its frames.
+                string edited = File.ReadAllText(cfg).Replace("BlockBossPowers = true", "BlockBossPowers = false");
+                var save = System.Threading.Tasks.Task.Run(() => SaveFile(cfg, edited, emptyFirst: true));
+                Assert.True(WaitUntil(() => !ConfigValues.BlockBossPowers.Value));
+                save.Wait();
                 Assert.True(stand.Interact(player, false, false));
                 EngineHost.RunFrames(10);
                 Assert.True(stand.IsGuardianPowerActive(player));

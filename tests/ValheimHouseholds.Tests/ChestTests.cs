@@ -18,13 +18,13 @@ namespace ValheimHouseholds.Tests
         private static ZDOID Chest(string prefab = "piece_vh_household_chest") => PlaceAt(prefab, Vector3.zero).GetComponent<ZNetView>().GetZDO().m_uid;
 
         /// <summary>The peer deposits one item into the chest on this server; returns the ack it gets.</summary>
-        private static bool Deposit(ZNetPeer peer, ZDOID chest, string item, int protocol = 2)
+        private static bool Deposit(ZNetPeer peer, ZDOID chest, string item, int protocol = 2, int count = 1)
         {
             var pkg = new ZPackage();
             pkg.Write(protocol);
             pkg.Write(chest);
             pkg.Write(item);
-            pkg.Write(1);
+            pkg.Write(count);
             ZRoutedRpc.instance.Deliver(peer.m_uid, "VH_ChestDeposit", pkg);
             return ((ZPackage)peer.Received("VH_ChestDepositAck").Last()[0]).ReadBool();
         }
@@ -75,7 +75,7 @@ namespace ValheimHouseholds.Tests
         [Fact]
         public void DepositsThatDoNotCountAreAckedFalseAndNotRecorded()
         {
-            using var items = Set(ConfigValues.ChestDetectedItems, "ArmorWolfChest, Trophy");
+            using var items = Set(ConfigValues.ChestDetectedItems, "ArmorWolfChest, Trophy, FineWood");
             var ragnar = ServerWithRagnar();
             var stranger = ZNet.instance.Connect("Stranger", "stranger-host");
             ZDOID chest = Chest();
@@ -85,13 +85,17 @@ namespace ValheimHouseholds.Tests
             Assert.False(Deposit(ragnar, chest, "Wood"));
             Assert.False(Deposit(ragnar, chest, "TrophyBonemass"));
             Assert.False(Deposit(ragnar, chest, "ArmorWolfChest", protocol: 1));
+            Assert.False(Deposit(ragnar, chest, "ArmorWolfChest", count: 0));
+            Assert.False(Deposit(ragnar, chest, "ArmorWolfChest", count: 2));
+            Assert.False(Deposit(ragnar, chest, "FineWood", count: -50));
             Assert.Equal(3, _game.Run("vh_chest_status").Count(l => l.EndsWith("(no deposits)")));
+            Assert.True(Deposit(ragnar, chest, "FineWood", count: 50));
 
             using (Set(ConfigValues.ChestMatchMode, "Contains"))
                 Assert.True(Deposit(ragnar, chest, "TrophyBonemass"));
             using (Set(ConfigValues.ChestIgnoreNonFactionPlayers, false))
                 Assert.True(Deposit(stranger, chest, "ArmorWolfChest"));
-            Assert.True(StatusShows("Ironforge (Red Team): TrophyBonemass x1"));
+            Assert.True(StatusShows("Ironforge (Red Team): FineWood x50, TrophyBonemass x1"));
         }
 
         [Fact]
@@ -125,17 +129,24 @@ namespace ValheimHouseholds.Tests
                 return item;
             }
             var wolf = Item("ArmorWolfChest");
-            var trophy = Item("TrophyBonemass");
+            var planks = Item("FineWood");
+            planks.m_stack = 5;
             var wood = Item("Wood");
+            wood.m_stack = 2;
             Assert.True(container.Interact(player, false, false));
             Inventory chest = container.GetInventory();
 
             Assert.True(chest.MoveItemToThis(player.GetInventory(), wolf));
             var sent = (ZPackage)Assert.Single(server.Received("VH_ChestDeposit"))[0];
             Assert.Equal((2, container.GetComponent<ZNetView>().GetZDO().m_uid, "ArmorWolfChest", 1), (sent.ReadInt(), sent.ReadZDOID(), sent.ReadString(), sent.ReadInt()));
-            Assert.True(chest.MoveItemToThis(player.GetInventory(), trophy, 1, 3, 1));
+            Assert.True(chest.MoveItemToThis(player.GetInventory(), planks, 3, 3, 1));
             chest.AddItem(wood);
-            Assert.Equal(3, server.Received("VH_ChestDeposit").Count);
+            Assert.Equal(new[] { 1, 3, 2 }, server.Received("VH_ChestDeposit").Select(a =>
+            {
+                var pkg = Sent(a);
+                pkg.ReadInt(); pkg.ReadZDOID(); pkg.ReadString();
+                return pkg.ReadInt();
+            }));
 
             ZRoutedRpc.instance.Deliver(server.m_uid, "VH_ChestDepositAck", Package(false));
             ZRoutedRpc.instance.Deliver(server.m_uid, "VH_ChestDepositAck", Package(true));
@@ -146,6 +157,14 @@ namespace ValheimHouseholds.Tests
             InventoryGui.instance.Hide();
             chest.MoveItemToThis(chest, wood);
             player.GetInventory().AddItem(Item("Wood"));
+            Assert.Equal(3, server.Received("VH_ChestDeposit").Count);
+
+            // A full chest takes nothing more, so nothing is deposited.
+            ItemDrop.ItemData Sword() => ZNetScene.instance.GetPrefab("SwordCheat").GetComponent<ItemDrop>().m_itemData.Clone();
+            for (int i = 0; i < 8; i++) Assert.True(chest.AddItem(Sword()));
+            Assert.True(container.Interact(player, false, false));
+            Assert.False(chest.AddItem(Sword()));
+            Assert.False(chest.MoveItemToThis(player.GetInventory(), Item("TrophyBonemass")));
             Assert.Equal(3, server.Received("VH_ChestDeposit").Count);
         }
 
@@ -222,6 +241,12 @@ namespace ValheimHouseholds.Tests
             Assert.True(WaitUntil(() => _game.Run("vh_chest_status").Contains("Stormwind (Blue Team): TrophyEikthyr x7")));
             SaveFile(path, saved, emptyFirst: true);
             Assert.True(WaitUntil(() => _game.Run("vh_chest_status").Contains("Stormwind (Blue Team): TrophyEikthyr x1")));
+
+            // A file that fails to parse leaves the tally as it was.
+            int logged = _game.LogLines.Count;
+            SaveFile(path, "{\"factionDeposits\": [{\"factionId\": \"3}]}");
+            Assert.True(WaitUntil(() => _game.LogLines.Skip(logged).Any(l => l.Contains("Failed to load HouseholdChestDeposits.json"))));
+            Assert.True(StatusShows("Stormwind (Blue Team): TrophyEikthyr x1"));
         }
     }
 }

@@ -89,12 +89,12 @@ namespace ValheimHouseholds.Tests
 
         /// <summary>
         /// Saves a hand edit as an editor does, past the debounce of the last save: one truncating
-        /// write, or (emptyFirst) the file emptied and written 20 ms later.
+        /// write, or (emptyFirst) the file emptied and written 300 ms later.
         /// </summary>
         public static void SaveFile(string path, string text, bool emptyFirst = false)
         {
             Thread.Sleep(600);
-            if (emptyFirst) { File.WriteAllText(path, ""); Thread.Sleep(20); }
+            if (emptyFirst) { File.WriteAllText(path, ""); Thread.Sleep(300); }
             File.WriteAllText(path, text);
         }
 

@@ -226,7 +226,8 @@ namespace ValheimHouseholds.Tests
             var peer = ZNet.instance.Connect("Sigrid", "sigrid-host");
             string path = Path.Combine(_game.ConfigDir, "ValheimHouseholds.json");
             string json = "{\n  \"pvpState\": 0,\n  \"playerAssignments\": [\n    { \"name\": \"Hand\", \"factionId\": 2 }\n  ],\n  \"grounds\": []\n}\n";
-            System.Threading.Thread.Sleep(600); // the session's own first save is reloaded and pushed first
+            int joined = peer.Received("VH_FactionsAllSync").Count;
+            Assert.True(WaitUntil(() => peer.Received("VH_FactionsAllSync").Count > joined)); // the session's own first save is reloaded and pushed first
             foreach (string name in new[] { "Hand", "Foot" })
             {
                 int sent = peer.Received("VH_FactionsAllSync").Count;
