@@ -409,9 +409,6 @@ namespace ValheimHouseholds
             if ((UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null
                 || !ZNet.instance.IsServer()
                 || ZRoutedRpc.instance == null) return;
-            // The rebroadcast reaches only peers, so a listen-server host re-checks its own cached
-            // bypass on its next build.
-            ConfigValues.LocalCanBypass = false;
             int peersCount = 0;
             foreach (var peer in ZNet.instance.GetPeers())
             {
