@@ -525,8 +525,9 @@ namespace ValheimHouseholds
                 // Each change event restarts the timer, so a burst of events (an editor empties the
                 // file, then writes it) is read once, whole, 500 ms after its last event.
                 _reloadTimer = new System.Threading.Timer(_ => OnFileChanged(null, null));
-                _watcher.Changed += (_, __) => _reloadTimer.Change(500, System.Threading.Timeout.Infinite);
-                _watcher.Created += (_, __) => _reloadTimer.Change(500, System.Threading.Timeout.Infinite);
+                FileSystemEventHandler restartTimer = (_, __) => _reloadTimer.Change(500, System.Threading.Timeout.Infinite);
+                _watcher.Changed += restartTimer;
+                _watcher.Created += restartTimer;
             }
             catch (Exception ex)
             {
