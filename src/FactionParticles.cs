@@ -96,7 +96,7 @@ namespace ValheimHouseholds
         /// <summary>Lazily builds and caches a small radial soft-glow texture.</summary>
         private static Texture2D GetSoftDotTexture()
         {
-            if (_softDotTex_IsValid()) return _softDotTexture;
+            if (HasSoftDotTexture()) return _softDotTexture;
 
             const int size = 64;
             var tex = new Texture2D(size, size, TextureFormat.RGBA32, mipChain: false)
@@ -128,7 +128,7 @@ namespace ValheimHouseholds
             return tex;
         }
 
-        private static bool _softDotTex_IsValid()
+        private static bool HasSoftDotTexture()
         {
             return _softDotTexture != null;
         }

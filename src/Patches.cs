@@ -19,7 +19,7 @@ namespace ValheimHouseholds
     [HarmonyPatch]
     public static class Patches
     {
-        private const string RpcName = "VH_AdminBypassSync";
+        private const string RpcAdminBypassSync = "VH_AdminBypassSync";
 
         // Portals only.
         private static readonly HashSet<string> BlockedEverywhere = new HashSet<string>
@@ -56,7 +56,7 @@ namespace ValheimHouseholds
             FactionMap.Replace(null);
 
             // Receives the server's per-peer decision on whether admin bypass is allowed.
-            __instance.Register<bool>(RpcName, delegate (long sender, bool value)
+            __instance.Register<bool>(RpcAdminBypassSync, delegate (long sender, bool value)
             {
                 ConfigValues.LocalCanBypass = value;
                 Plugin.Log.LogInfo("Received server bypass-allowed: " + value);
@@ -169,10 +169,10 @@ namespace ValheimHouseholds
                 {
                     try
                     {
-                        // The payload is a string faction followed by a float duration in seconds.
-                        string faction = pkg.ReadString();
+                        // The payload is a string message followed by a float duration in seconds.
+                        string message = pkg.ReadString();
                         float durationSec = pkg.ReadSingle();
-                        ChestBanner.Instance?.ShowBanner(faction, durationSec);
+                        ChestBanner.Instance?.ShowBanner(message, durationSec);
                     }
                     catch (Exception ex)
                     {
@@ -206,7 +206,7 @@ namespace ValheimHouseholds
                     }
                 });
 
-            Plugin.Log.LogInfo("Registered RPCs " + RpcName + ", VH_FactionSync, VH_FactionsAllSync, VH_ChestDeposit, VH_ChestDepositAck, VH_ChestBanner, VH_ChestAdminCmd, VH_AdminCmd, VH_AdminCmdReply, VH_GroundsSync (LocalCanBypass=false, LocalFactionId=0)");
+            Plugin.Log.LogInfo("Registered RPCs " + RpcAdminBypassSync + ", VH_FactionSync, VH_FactionsAllSync, VH_ChestDeposit, VH_ChestDepositAck, VH_ChestBanner, VH_ChestAdminCmd, VH_AdminCmd, VH_AdminCmdReply, VH_GroundsSync (LocalCanBypass=false, LocalFactionId=0)");
         }
 
         /////////////////////////////////////////////
@@ -269,7 +269,7 @@ namespace ValheimHouseholds
                 string host = peer.m_socket?.GetHostName() ?? "";
                 bool isAdmin = !string.IsNullOrEmpty(host) && ZNet.instance.IsAdmin(host);
                 bool allowed = globalFlag && isAdmin;
-                ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, RpcName, allowed);
+                ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, RpcAdminBypassSync, allowed);
                 Plugin.Log.LogInfo("Sent bypass-allowed=" + allowed + " to peer " + peer.m_uid
                                    + " (host=" + host + " isAdmin=" + isAdmin
                                    + " bypassEnabled=" + globalFlag + ")");

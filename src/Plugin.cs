@@ -279,7 +279,7 @@ namespace ValheimHouseholds
                     var now = System.DateTime.UtcNow;
                     // Each event restarts the 500 ms wait that Update keeps. With writes at 0 ms
                     // and 300 ms, one reload happens at 800 ms, and it reads the second write.
-                    _lastReload = now;
+                    _lastConfigChange = now;
                     _pendingConfigReload = true;
                 };
                 Log.LogInfo($"Watching config file for live reload: {configPath}");
@@ -294,7 +294,7 @@ namespace ValheimHouseholds
         /// <summary>
         /// The time of the last change event; Update reloads 500 ms after it.
         /// </summary>
-        private System.DateTime _lastReload = System.DateTime.MinValue;
+        private System.DateTime _lastConfigChange = System.DateTime.MinValue;
 
         // Wraps Harmony.PatchAll for one class with logging — so if any patch class fails to
         // apply, we see a clear error instead of a silent dead feature.
@@ -312,7 +312,7 @@ namespace ValheimHouseholds
             if (!_pendingConfigReload) return;
             // Waits until the file has had no change event for 500 ms, so a save in several writes
             // is read whole.
-            if ((System.DateTime.UtcNow - _lastReload).TotalMilliseconds < 500) return;
+            if ((System.DateTime.UtcNow - _lastConfigChange).TotalMilliseconds < 500) return;
             // The flag is cleared before reloading, so a file change that arrives during the
             // reload sets it again and triggers another reload once its wait is over.
             _pendingConfigReload = false;

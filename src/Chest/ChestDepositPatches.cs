@@ -325,8 +325,8 @@ namespace ValheimHouseholds.Chest
             var container = GetCurrentContainer();
             if (container?.GetInventory() != target) return;
 
-            var zs = container.GetComponent<ZNetView>();
-            var zdo = zs?.GetZDO();
+            var nview = container.GetComponent<ZNetView>();
+            var zdo = nview?.GetZDO();
             if (zdo == null || !zdo.GetBool("vh_household_chest", false)) return;
 
             string itemName = item.m_dropPrefab?.name?.Replace("(Clone)", "") ?? item.m_shared?.m_name ?? "Unknown";

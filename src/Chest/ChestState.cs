@@ -15,7 +15,7 @@ namespace ValheimHouseholds.Chest
     {
         private static readonly string _statePath = Path.Combine(Paths.ConfigPath, "HouseholdChestDeposits.json");
         private static List<FactionDeposits> _deposits = new List<FactionDeposits>();
-        private static DateTime _lastReload = DateTime.MinValue;
+        private static DateTime _lastSave = DateTime.MinValue;
         private static FileSystemWatcher? _watcher;
         private static System.Threading.Timer? _reloadTimer;
         private static readonly object _lock = new object();
@@ -295,7 +295,7 @@ namespace ValheimHouseholds.Chest
                 {
                     var now = DateTime.UtcNow;
                     // Change events within 500 ms of the last save are its own and dropped.
-                    if ((now - _lastReload).TotalMilliseconds < 500)
+                    if ((now - _lastSave).TotalMilliseconds < 500)
                         return;
                     // An editor's save empties the file and then writes it, firing several events:
                     // each one restarts the timer, so the file is read once, 500 ms after the last.
@@ -513,9 +513,9 @@ namespace ValheimHouseholds.Chest
                 sb.AppendLine("  ]");
                 sb.AppendLine("}");
 
-                // Counts as the last reload, so the debounce drops the change event this write raises
+                // Stamped before writing, so the watcher drops the change event this write raises
                 // rather than reading back what was just written.
-                _lastReload = DateTime.UtcNow;
+                _lastSave = DateTime.UtcNow;
                 File.WriteAllText(_statePath, sb.ToString());
             }
             catch (Exception ex)

@@ -76,8 +76,8 @@ namespace ValheimHouseholds.Chest
                 return;
 
             // Resolve the game's boar pet FX from the prefab registry.
-            var snead = ZNetScene.instance.GetPrefab(PetEffectPrefabName);
-            if (snead == null)
+            var petEffectPrefab = ZNetScene.instance.GetPrefab(PetEffectPrefabName);
+            if (petEffectPrefab == null)
             {
                 Plugin.Log.LogWarning("HouseholdChest: vanilla pet effect '" + PetEffectPrefabName + "' was not found.");
                 return;
@@ -89,7 +89,7 @@ namespace ValheimHouseholds.Chest
             {
                 new EffectList.EffectData
                 {
-                    m_prefab = snead,
+                    m_prefab = petEffectPrefab,
                     m_enabled = true,
                     m_variant = -1,
                     m_attach = false,

@@ -38,7 +38,7 @@ namespace ValheimHouseholds.Portal
             // Cloning portal_wood gives the piece TeleportWorld and ZNetView, which
             // HouseholdSortingPortal reads. It also keeps the prefab hash that TryFindPortalByTag
             // filters on.
-            string fallbackSource =
+            string basePrefabName =
                 "portal_wood";
 
             var pieceConfig = new PieceConfig
@@ -71,7 +71,7 @@ namespace ValheimHouseholds.Portal
             CustomPiece piece =
                 new CustomPiece(
                     pieceName,
-                    fallbackSource,
+                    basePrefabName,
                     pieceConfig
                 );
 
