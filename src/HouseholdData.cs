@@ -152,10 +152,9 @@ namespace ValheimHouseholds
             if (string.IsNullOrWhiteSpace(json)) return d;
 
             // pvpState
-            int idx = 0;
             // This is a plain text search with no JSON structure behind it. The first "pvpState"
             // substring anywhere wins, even one inside a player name.
-            int pvpKeyIdx = json.IndexOf("\"pvpState\"", idx, StringComparison.Ordinal);
+            int pvpKeyIdx = json.IndexOf("\"pvpState\"", StringComparison.Ordinal);
             if (pvpKeyIdx >= 0)
             {
                 int colon = json.IndexOf(':', pvpKeyIdx);

@@ -218,7 +218,7 @@ namespace ValheimHouseholds
         private static void OnAddPeer(ZRoutedRpc __instance, ZNetPeer peer)
         {
             // Runs on the server only, once for each joining peer.
-            if ((UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null || !ZNet.instance.IsServer() || peer == null)
+            if (ZNet.instance == null || !ZNet.instance.IsServer() || peer == null)
                 return;
             // The bypass decision goes first so a joining admin is not blocked by the gate before
             // their flag arrives.
@@ -247,7 +247,7 @@ namespace ValheimHouseholds
             // Only add on the client/host (not the headless dedicated server).
             try
             {
-                if ((UnityEngine.Object)ZNet.instance != (UnityEngine.Object)null
+                if (ZNet.instance != null
                     && ZNet.instance.IsDedicated())
                     return;
             }
@@ -329,7 +329,7 @@ namespace ValheimHouseholds
             int factionId = HouseholdData.GetFactionId(playerName);
             // Client-side: if this is the local player, update immediately.
             Player lp = Player.m_localPlayer;
-            if ((UnityEngine.Object)lp != (UnityEngine.Object)null
+            if (lp != null
                 && string.Equals(lp.GetPlayerName(), playerName, StringComparison.OrdinalIgnoreCase))
             {
                 ConfigValues.LocalFactionId = factionId;
@@ -337,7 +337,7 @@ namespace ValheimHouseholds
                                    + ", faction=" + factionId);
             }
             // Server-side: find the peer and push.
-            if ((UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null
+            if (ZNet.instance == null
                 || !ZNet.instance.IsServer()
                 || ZRoutedRpc.instance == null) return;
 
@@ -360,7 +360,7 @@ namespace ValheimHouseholds
         /// </summary>
         public static void BroadcastGroundsToAll()
         {
-            if ((UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null
+            if (ZNet.instance == null
                 || !ZNet.instance.IsServer()
                 || ZRoutedRpc.instance == null) return;
             int n = 0;
@@ -406,7 +406,7 @@ namespace ValheimHouseholds
         /// </summary>
         public static void BroadcastAdminBypassToAll()
         {
-            if ((UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null
+            if (ZNet.instance == null
                 || !ZNet.instance.IsServer()
                 || ZRoutedRpc.instance == null) return;
             int peersCount = 0;
@@ -426,7 +426,7 @@ namespace ValheimHouseholds
         /// </summary>
         public static void BroadcastFactionAssignmentsToAll()
         {
-            if ((UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null
+            if (ZNet.instance == null
                 || !ZNet.instance.IsServer()
                 || ZRoutedRpc.instance == null) return;
             foreach (var peer in ZNet.instance.GetPeers())
@@ -443,7 +443,7 @@ namespace ValheimHouseholds
         /// </summary>
         public static void BroadcastAllFactionsToAll()
         {
-            if ((UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null
+            if (ZNet.instance == null
                 || !ZNet.instance.IsServer()
                 || ZRoutedRpc.instance == null) return;
 
@@ -477,7 +477,7 @@ namespace ValheimHouseholds
         {
             // Returning true lets vanilla placement proceed; returning false cancels it. Checks
             // run in a fixed order: no faction, portals, foreign grounds, then Wilds or ward.
-            if ((UnityEngine.Object)piece == (UnityEngine.Object)null) return true;
+            if (piece == null) return true;
             bool canBypass = HasLocalHostAdminBypass(__instance);
             // Unassigned players (faction 0) cannot build anything unless they have bypass.
             if (ConfigValues.LocalFactionId == 0)
@@ -495,12 +495,12 @@ namespace ValheimHouseholds
             // Use the ghost's position — that's where the piece will appear
             // in the world; fall back to the player's position.
             GameObject ghost = Traverse.Create(__instance).Field("m_placementGhost").GetValue<GameObject>();
-            Vector3 checkPos = (UnityEngine.Object)ghost != (UnityEngine.Object)null
+            Vector3 checkPos = ghost != null
                 ? ghost.transform.position
                 : __instance.transform.position;
 
             GameObject ward = WardIsLoveHelper.GetWardAt(checkPos);
-            bool insideWard = (UnityEngine.Object)ward != (UnityEngine.Object)null;
+            bool insideWard = ward != null;
             Plugin.Log.LogInfo("PlacePiece: '" + pieceName + "'"
                 + " insideWard=" + insideWard
                 + " pos=" + checkPos
@@ -593,13 +593,13 @@ namespace ValheimHouseholds
         // tries to use something on foreign grounds without admin bypass.
         private static bool BlockUseInForeignGrounds(UnityEngine.Component target, object[] args)
         {
-            if ((UnityEngine.Object)target == (UnityEngine.Object)null) return false;
+            if (target == null) return false;
             // The first Interact argument is taken to be the interacting character. A missing or
             // non-Player argument means no block.
             if (args == null || args.Length == 0) return false;
             Player player = args[0] as Player;
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null) return false;
-            if ((UnityEngine.Object)player != (UnityEngine.Object)Player.m_localPlayer) return false;
+            if (player == null) return false;
+            if (player != Player.m_localPlayer) return false;
 
             // Uses the target's position rather than the player's, so reaching across a border
             // still counts.
@@ -619,11 +619,11 @@ namespace ValheimHouseholds
             // Once the host check passes, the result is cached in LocalCanBypass. It is cleared
             // only when ZRoutedRpc is re-created or the server sends false.
             if (ConfigValues.LocalCanBypass) return true;
-            if ((UnityEngine.Object)player == (UnityEngine.Object)null
-                || (UnityEngine.Object)player != (UnityEngine.Object)Player.m_localPlayer
+            if (player == null
+                || player != Player.m_localPlayer
                 || ConfigValues.AdminBypassEnabled == null
                 || !ConfigValues.AdminBypassEnabled.Value
-                || (UnityEngine.Object)ZNet.instance == (UnityEngine.Object)null
+                || ZNet.instance == null
                 || !ZNet.instance.IsServer()
                 || ZNet.instance.IsDedicated())
                 return false;
@@ -651,8 +651,8 @@ namespace ValheimHouseholds
         {
             // Only rewrites the local player's input. Remote players are driven by their own
             // clients.
-            if ((UnityEngine.Object)__instance == (UnityEngine.Object)null) return;
-            if ((UnityEngine.Object)__instance != (UnityEngine.Object)Player.m_localPlayer) return;
+            if (__instance == null) return;
+            if (__instance != Player.m_localPlayer) return;
             if (!ConfigValues.LocalIsFrozen) return;
 
             movedir = Vector3.zero;
@@ -713,10 +713,10 @@ namespace ValheimHouseholds
             // Drop damage on the local player during freeze OR within the
             // 5s post-unfreeze grace window, without affecting non-player
             // characters.
-            if ((UnityEngine.Object)__instance == (UnityEngine.Object)null) return true;
+            if (__instance == null) return true;
             // Only the local player is protected; hits on creatures and other players apply
             // normally.
-            if ((UnityEngine.Object)__instance != (UnityEngine.Object)Player.m_localPlayer)
+            if (__instance != Player.m_localPlayer)
                 return true;
             if (ConfigValues.LocalIsFrozen
                 || Time.time < ConfigValues.LocalDamageImmunityUntilTime)

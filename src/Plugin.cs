@@ -276,10 +276,9 @@ namespace ValheimHouseholds
                 _configWatcher.Changed += (_, __) =>
                 {
                     // Debounce — some editors write the file multiple times in quick succession
-                    var now = System.DateTime.UtcNow;
                     // Each event restarts the 500 ms wait that Update keeps. With writes at 0 ms
                     // and 300 ms, one reload happens at 800 ms, and it reads the second write.
-                    _lastConfigChange = now;
+                    _lastConfigChange = System.DateTime.UtcNow;
                     _pendingConfigReload = true;
                 };
                 Log.LogInfo($"Watching config file for live reload: {configPath}");

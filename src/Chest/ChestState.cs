@@ -293,9 +293,8 @@ namespace ValheimHouseholds.Chest
 
                 _watcher.Changed += (_, __) =>
                 {
-                    var now = DateTime.UtcNow;
                     // Change events within 500 ms of the last save are its own and dropped.
-                    if ((now - _lastSave).TotalMilliseconds < 500)
+                    if ((DateTime.UtcNow - _lastSave).TotalMilliseconds < 500)
                         return;
                     // An editor's save empties the file and then writes it, firing several events:
                     // each one restarts the timer, so the file is read once, 500 ms after the last.

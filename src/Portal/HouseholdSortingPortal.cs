@@ -234,7 +234,7 @@ namespace ValheimHouseholds.Portal
 
             // Vanilla/Jotunn portal piece prefab name. Do not change this unless
             // your placed household portal piece prefab is definitely different.
-            int portalHash = StringExtensionMethods.GetStableHashCode("portal_wood");
+            int portalHash = "portal_wood".GetStableHashCode();
 
             var portals = ZDOMan.instance.GetPortals();
             if (portals == null)

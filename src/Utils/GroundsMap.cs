@@ -93,10 +93,9 @@ namespace ValheimHouseholds.Utils
         {
             float dx = pos.x - g.x;
             float dz = pos.z - g.z;
-            float r  = Radius;
             // For example, dx=30, dz=40 gives 900+1600=2500 ≤ 2500, which is exactly on the edge
             // and counts as inside.
-            return dx * dx + dz * dz <= r * r;
+            return dx * dx + dz * dz <= Radius * Radius;
         }
     }
 }
