@@ -4,28 +4,28 @@ namespace ValheimHouseholds
 {
     public static class ConfigValues
     {
-        // B: Freeze-System
+        // Freeze-System
         public static ConfigEntry<bool>   AdminBypassEnabled;
         public static ConfigEntry<bool>   AllowBuildingInWilds;
 
-        // A: Fraktionsnamen
+        // Fraktionsnamen
         public static ConfigEntry<string> Faction1Name;
         public static ConfigEntry<string> Faction2Name;
         public static ConfigEntry<string> Faction3Name;
 
-        // C: Freeze-Modus
+        // Freeze-Modus
         public static ConfigEntry<bool>   FreezeAdmins;
 
-        // D: Freeze-Booster-Gestaltung
+        // Freeze-Banner-Gestaltung
         public static ConfigEntry<string> FreezeBannerText;
         public static ConfigEntry<string> FreezeBannerColor;
 
-        // H: Discord Webhook
+        // Discord Webhook
         public static ConfigEntry<string> DiscordWebhookUrl;
         public static ConfigEntry<string> DiscordServerLabel;   // Header-Prefix in Embed
         public static ConfigEntry<bool>   DiscordPostFreezeToggle;
 
-        // K1: Chest-Item-Triggers
+        // Chest-Item-Triggers
         public static ConfigEntry<string> ChestDetectedItems;          // CSV
         /// <summary>
         /// Only the strings "any" and "all" are listed as meaningful here.

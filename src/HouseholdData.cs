@@ -34,7 +34,7 @@ namespace ValheimHouseholds
         private static System.Threading.Timer _reloadTimer;
 
         // ---------------------------------------------------------
-        // P: PvP-Zustand (persistent, server-authoritative)
+        // PvP-Zustand (persistent, server-authoritative)
         public PvpState pvpState;
 
         // Fraktion: playerName -> factionId (1,2,3)

@@ -261,7 +261,7 @@ namespace ValheimHouseholds.Chest
         // Patch handlers: record deposits
         // ======================================================================
 
-        // ----- Path A: MoveItemToThis(fromInventory, item) -----
+        // ----- MoveItemToThis(fromInventory, item) -----
         [HarmonyPatch(typeof(Inventory), nameof(Inventory.MoveItemToThis), new System.Type[] { typeof(Inventory), typeof(ItemDrop.ItemData) })]
         [HarmonyPrefix]
         public static void MoveItemToThis_Prefix() { _patchDepth++; }
@@ -273,7 +273,7 @@ namespace ValheimHouseholds.Chest
             finally { _patchDepth--; }
         }
 
-        // ----- Path A2: MoveItemToThis(fromInventory, item, x, y, amount) -----
+        // ----- MoveItemToThis(fromInventory, item, x, y, amount) -----
         [HarmonyPatch(typeof(Inventory), nameof(Inventory.MoveItemToThis), new System.Type[] { typeof(Inventory), typeof(ItemDrop.ItemData), typeof(int), typeof(int), typeof(int) })]
         [HarmonyPrefix]
         public static void MoveItemToThisAt_Prefix() { _patchDepth++; }
@@ -285,7 +285,7 @@ namespace ValheimHouseholds.Chest
             finally { _patchDepth--; }
         }
 
-        // ----- Path B: AddItem(item) -----
+        // ----- AddItem(item) -----
         [HarmonyPatch(typeof(Inventory), nameof(Inventory.AddItem), new System.Type[] { typeof(ItemDrop.ItemData) })]
         [HarmonyPrefix]
         public static void AddItem_Prefix() { _patchDepth++; }
@@ -297,7 +297,7 @@ namespace ValheimHouseholds.Chest
             finally { _patchDepth--; }
         }
 
-        // ----- Path B2: AddItem(item, Vector2i) -----
+        // ----- AddItem(item, Vector2i) -----
         [HarmonyPatch(typeof(Inventory), nameof(Inventory.AddItem), new System.Type[] { typeof(ItemDrop.ItemData), typeof(Vector2i) })]
         [HarmonyPrefix]
         public static void AddItemAt_Prefix() { _patchDepth++; }
