@@ -523,7 +523,7 @@ namespace ValheimHouseholds
                 };
                 // Each change event restarts the timer, so a burst of events (an editor empties the
                 // file, then writes it) is read once, whole, 500 ms after its last event.
-                _reloadTimer = new System.Threading.Timer(_ => OnFileChanged(null, null));
+                _reloadTimer = new System.Threading.Timer(_ => OnFileChanged());
                 FileSystemEventHandler restartTimer = (_, __) => _reloadTimer.Change(500, System.Threading.Timeout.Infinite);
                 _watcher.Changed += restartTimer;
                 _watcher.Created += restartTimer;
@@ -534,7 +534,7 @@ namespace ValheimHouseholds
             }
         }
 
-        private static void OnFileChanged(object sender, FileSystemEventArgs e)
+        private static void OnFileChanged()
         {
             // Called by the reload timer. FileSystemWatcher often raises several events for one
             // write, and our own SaveLocked also triggers it; the timer collapses such bursts into
